@@ -13,7 +13,7 @@ public static class AutoUpdater
 {
     public const string CURRENT_VERSION = "1.2.1";
     
-    private const string UPDATE_URL = "https://update-server.example/update/version.json";
+    private static readonly string UPDATE_URL = Environment.GetEnvironmentVariable("SMARTSHARE_UPDATE_URL") ?? "https://update-server.example/update/version.json";
 
     /// <summary>Memeriksa apakah versi baru tersedia secara asinkron.</summary>
     public static async Task CheckForUpdatesAsync()

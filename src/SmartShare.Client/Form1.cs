@@ -402,7 +402,7 @@ namespace SmartShare.Client
             if (_socket != null) return;
 
             // Connect to Smartshare Server public URL
-            var uri = new Uri("https://smartshare-relay.example"); 
+            var uri = new Uri(Environment.GetEnvironmentVariable("SMARTSHARE_RELAY_URL") ?? "https://smartshare-relay.example"); 
             _socket = new SocketIOClient.SocketIO(uri);
 
             _socket.OnConnected += async (s, ev) =>

@@ -15,7 +15,8 @@ namespace SmartShare.Client
                 using var udpClient = new UdpClient();
                 udpClient.EnableBroadcast = true;
                 byte[] message = Encoding.UTF8.GetBytes("SMARTSHARE_DISCOVERY_PING");
-                IPEndPoint endPoint = new IPEndPoint(IPAddress.Broadcast, 19850);
+                string? address = Environment.GetEnvironmentVariable("SMARTSHARE_DISCOVERY_ADDRESS");
+                IPEndPoint endPoint = new IPEndPoint(address != null ? IPAddress.Parse(address) : IPAddress.Broadcast, 19850);
                 await udpClient.SendAsync(message, message.Length, endPoint);
                 var receiveTask = udpClient.ReceiveAsync();
                 if (await Task.WhenAny(receiveTask, Task.Delay(timeoutMs)) == receiveTask) {
