@@ -177,7 +177,7 @@ namespace SmartShare.Client
                     Directory.CreateDirectory(_spoolDir);
                 }
 
-                _spoolWatcher = new FileSystemWatcher(_spoolDir, "*.pdf");
+                _spoolWatcher = new FileSystemWatcher(_spoolDir, "output.pdf");
                 _spoolWatcher.NotifyFilter = NotifyFilters.FileName | NotifyFilters.LastWrite;
                 _spoolWatcher.Created += SpoolWatcher_Created;
                 _spoolWatcher.Changed += SpoolWatcher_Created;
