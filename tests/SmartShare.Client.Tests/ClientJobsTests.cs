@@ -83,6 +83,7 @@ public class ClientJobsTests
     {
         using var server = new StandInServer();
         using var client = new ClientApp();
+        client.Next("connected"); // the relay registers the client under its machine name, not PC-A
         client.Post(Msg("SAVE_CREDS", ("clientName", "PC-A")));
 
         JsonElement[] clients = [];
