@@ -186,7 +186,8 @@ namespace SmartShare.Client
                 // Scan existing output.pdf on startup (written while app was closed)
                 if (File.Exists(Path.Combine(_spoolDir, "output.pdf")))
                 {
-                    Task.Run(() =>
+                    // Only once the window exists: the handler Invokes on it
+                    this.HandleCreated += (e, ev) => Task.Run(() =>
                     {
                         SpoolWatcher_Created(this, new FileSystemEventArgs(WatcherChangeTypes.Created, _spoolDir, "output.pdf"));
                     });

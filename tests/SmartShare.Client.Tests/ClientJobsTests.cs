@@ -194,11 +194,14 @@ public class ClientJobsTests
     public void VirtualPrint_SpooledPdfIsDetectedAndPrinted()
     {
         using var server = new StandInServer();
-        using var client = new ClientApp();
+        string spool = Directory.CreateDirectory(Path.Combine(Repo.NewFolder(), @"C:\SmartShareSpool")).FullName;
+        File.WriteAllBytes(Path.Combine(spool, "output.pdf"), Bytes(3000)); // printed while the client was closed
+        using var client = new ClientApp(Path.GetDirectoryName(spool));
+        client.Next("VIRTUAL_PRINT_DETECTED");
         client.Post(Msg("SAVE_CREDS", ("clientName", "PC-A")));
         client.Next("NETWORK_MODE");
         byte[] content = Bytes(5000);
-        File.WriteAllBytes(Path.Combine(client.Folder, @"C:\SmartShareSpool", "output.pdf"), content);
+        File.WriteAllBytes(Path.Combine(spool, "output.pdf"), content);
 
         string path = Text(client.Next("VIRTUAL_PRINT_DETECTED"), "filePath");
         client.Post(new { action = "PROCESS_VIRTUAL_PRINT", filePath = path, printer = Printer });
