@@ -1038,6 +1038,7 @@ namespace SmartShare.Client
                     string cmd = $@"
                 Add-PrinterPort -Name '{_spoolDir}\output.pdf' -ErrorAction SilentlyContinue
                 Add-Printer -Name 'SmartShare Printer' -DriverName 'Microsoft Print To PDF' -PortName '{_spoolDir}\output.pdf' -ErrorAction SilentlyContinue
+                Get-Printer -Name 'SmartShare Printer' -ErrorAction Stop
                 ";
                     var psInfo = new System.Diagnostics.ProcessStartInfo();
                     psInfo.FileName = "powershell.exe";
@@ -1046,6 +1047,7 @@ namespace SmartShare.Client
                     psInfo.UseShellExecute = false;
                     var p = System.Diagnostics.Process.Start(psInfo);
                     p.WaitForExit();
+                    if (p.ExitCode != 0) throw new Exception("Printer 'SmartShare Printer' tidak terpasang (kode keluar " + p.ExitCode + ").");
 
                     this.Invoke((MethodInvoker)(() => {
                         System.Windows.Forms.MessageBox.Show("Virtual Printer 'SmartShare Printer' berhasil diinstal!\n\nSekarang Anda bisa melakukan Print dari Word/Excel lalu pilih SmartShare Printer.", "Sukses", MessageBoxButtons.OK, MessageBoxIcon.Information);

@@ -188,6 +188,11 @@ public class ClientJobsTests
         Desktop.CloseBox("Sukses");
         client.WaitLine(l => l.Contains("Virtual Printer terinstal."), 10);
         Assert.Contains("Add-Printer -Name 'SmartShare Printer'", client.Errors);
+
+        // Without the printer driver nothing is installed, and the user is told so.
+        using var withoutDriver = new ClientApp(settings: new() { ["SMARTSHARE_PRINTER_DRIVERS"] = "" });
+        withoutDriver.Post(new { action = "INSTALL_VIRTUAL_PRINTER" });
+        Desktop.CloseBox("Error");
     }
 
     [Fact]

@@ -108,7 +108,7 @@ sealed class ClientApp : StartedProcess
 {
     public readonly string Folder;
 
-    public ClientApp(string? folder = null)
+    public ClientApp(string? folder = null, Dictionary<string, string>? settings = null)
     {
         Folder = folder ?? Repo.NewFolder();
         var psi = new ProcessStartInfo("mono", $"\"{Repo.ClientExe}\"") { WorkingDirectory = Folder };
@@ -119,6 +119,7 @@ sealed class ClientApp : StartedProcess
         psi.Environment["SMARTSHARE_RELAY_URL"] = $"http://127.0.0.1:{StandInServer.HttpPort}";
         psi.Environment["SMARTSHARE_UPDATE_URL"] = $"http://127.0.0.1:{StandInServer.HttpPort}/update/version.json";
         psi.Environment["SMARTSHARE_DISCOVERY_ADDRESS"] = "127.0.0.1";
+        foreach (var (name, value) in settings ?? new()) psi.Environment[name] = value;
         Start(psi);
         NavigateLine = WaitLine(l => l.StartsWith("WebView2 stand-in: Navigate"), 30);
     }
