@@ -18,8 +18,9 @@ namespace SmartShare.Client
                 string? address = Environment.GetEnvironmentVariable("SMARTSHARE_DISCOVERY_ADDRESS");
                 IPEndPoint endPoint = new IPEndPoint(address != null ? IPAddress.Parse(address) : IPAddress.Broadcast, 19850);
                 await udpClient.SendAsync(message, message.Length, endPoint);
-                var receiveTask = udpClient.ReceiveAsync();
-                if (await Task.WhenAny(receiveTask, Task.Delay(timeoutMs)) == receiveTask) {
+                // Every answer until the time is up: another server's may come first
+                var deadline = Task.Delay(timeoutMs);
+                for (var receiveTask = udpClient.ReceiveAsync(); await Task.WhenAny(receiveTask, deadline) == receiveTask; receiveTask = udpClient.ReceiveAsync()) {
                     var result = receiveTask.Result;
                     string pong = Encoding.UTF8.GetString(result.Buffer);
                     if (pong.StartsWith("SMARTSHARE_DISCOVERY_PONG:")) {

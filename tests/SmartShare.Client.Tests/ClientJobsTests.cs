@@ -113,6 +113,14 @@ public class ClientJobsTests
         client.Post(Msg("LOAD_PRINTERS", ("clientName", "PC-A"), ("serverId", "SRV-LAIN")));
         client.WaitLine(l => l.Contains("\"mode\":\"internet\""), 10);
         Assert.Contains("Server ID tidak cocok", Text(client.Next("ERROR"), "message"));
+
+        // Another server answers the look-up first: the stand-in's answer, after it, is taken.
+        using var other = new OtherServerOnTheLan();
+        using var beside = new ClientApp(settings: new() { ["SMARTSHARE_DISCOVERY_ADDRESS"] = OtherServerOnTheLan.Address });
+        Assert.Equal(OtherServerOnTheLan.Address, Text(beside.Next("NETWORK_MODE"), "serverIp"));
+        beside.Post(Msg("LOAD_PRINTERS", ("clientName", "PC-A")));
+        Assert.Equal("127.0.0.1", Text(beside.Next("NETWORK_MODE"), "serverIp"));
+        beside.Next("PRINTERS_LOADED");
     }
 
     [Fact]

@@ -1,5 +1,7 @@
 using System.Collections.Concurrent;
 using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
 
@@ -134,6 +136,33 @@ sealed class ClientApp : StartedProcess
 
     public JsonElement Next(string type, int seconds = 15) =>
         JsonDocument.Parse(WaitLine(l => l.StartsWith("{\"type\":\"" + type + "\""), seconds)).RootElement;
+}
+
+// The LAN's broadcast, played on loopback: a look-up sent to 127.0.0.2 is answered first by another server,
+// SRV-LAIN, and is passed on to the stand-in, whose answer comes back from 127.0.0.1.
+sealed class OtherServerOnTheLan : IDisposable
+{
+    public const string Address = "127.0.0.2";
+    readonly UdpClient _other = new(new IPEndPoint(IPAddress.Parse(Address), 19850));
+    readonly UdpClient _passOn = new(new IPEndPoint(IPAddress.Loopback, 0));
+
+    public OtherServerOnTheLan() => Task.Run(async () =>
+    {
+        while (true)
+        {
+            var ping = await _other.ReceiveAsync();
+            await _other.SendAsync(Encoding.UTF8.GetBytes("SMARTSHARE_DISCOVERY_PONG:SRV-LAIN"), ping.RemoteEndPoint);
+            await _passOn.SendAsync(ping.Buffer, new IPEndPoint(IPAddress.Loopback, 19850));
+            var pong = await _passOn.ReceiveAsync();
+            await _passOn.SendAsync(pong.Buffer, ping.RemoteEndPoint);
+        }
+    });
+
+    public void Dispose()
+    {
+        _other.Dispose();
+        _passOn.Dispose();
+    }
 }
 
 // One Xvfb for the whole run, and xdotool to answer the client's dialogs and message boxes.
