@@ -119,10 +119,16 @@ public static class AutoUpdater
 
     private static async Task DownloadAndInstallUpdate(string downloadUrl)
     {
-        string tempInstallerPath = Path.Combine(Path.GetTempPath(), "SmartShare_WebInstaller_Update.exe");
+        string tempInstallerPath = Path.Combine(Path.GetTempPath(), "SmartShare_WebInstaller_Update_" + Guid.NewGuid().ToString("N") + ".exe");
 
         try
         {
+            // Installer hanya diunduh dari server pembaruan itu sendiri
+            if (new Uri(downloadUrl).GetLeftPart(UriPartial.Authority) != new Uri(UPDATE_URL).GetLeftPart(UriPartial.Authority))
+            {
+                throw new InvalidOperationException("Tautan unduhan tidak berasal dari server pembaruan: " + downloadUrl);
+            }
+
             // Tampilkan informasi download sederhana
             using var downloadForm = new Form
             {

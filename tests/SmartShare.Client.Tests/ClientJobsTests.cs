@@ -231,12 +231,21 @@ public class ClientJobsTests
             $"{{\"version\":\"9.0.0\",\"downloadUrl\":\"http://127.0.0.1:{HttpPort}/update/setup.exe\",\"releaseNotes\":\"Perbaikan\"}}");
         string installer = WriteFile(updates, "setup.exe", 4000);
         using var server = new StandInServer(updateDir: updates);
-        using var client = new ClientApp();
+        using (var client = new ClientApp())
+        {
+            Desktop.CloseBox("Update Tersedia");
+            Desktop.WaitWindow("Kesalahan Update"); // the downloaded installer is no program that runs here
+            string downloaded = Assert.Single(Directory.GetFiles(client.Folder, "SmartShare_WebInstaller_Update_*.exe"));
+            Assert.Equal(File.ReadAllBytes(installer), File.ReadAllBytes(downloaded));
+        }
 
+        // A link to another host than the update server's is not downloaded.
+        File.WriteAllText(Path.Combine(updates, "version.json"),
+            $"{{\"version\":\"9.0.0\",\"downloadUrl\":\"http://localhost:{HttpPort}/update/setup.exe\"}}");
+        using var elsewhere = new ClientApp();
         Desktop.CloseBox("Update Tersedia");
-        string downloaded = Path.Combine(client.Folder, "SmartShare_WebInstaller_Update.exe");
-        Desktop.WaitWindow("Kesalahan Update"); // the downloaded installer is no program that runs here
-        Assert.Equal(File.ReadAllBytes(installer), File.ReadAllBytes(downloaded));
+        Desktop.CloseBox("Kesalahan Update");
+        Assert.Empty(Directory.GetFiles(elsewhere.Folder, "*.exe"));
     }
 
     [Fact]
