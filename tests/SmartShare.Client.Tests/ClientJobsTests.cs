@@ -227,8 +227,9 @@ public class ClientJobsTests
     public void Start_OffersANewerVersion_AndDownloadsItsInstaller()
     {
         string updates = Repo.NewFolder();
-        File.WriteAllText(Path.Combine(updates, "version.json"),
-            $"{{\"version\":\"9.0.0\",\"downloadUrl\":\"http://127.0.0.1:{HttpPort}/update/setup.exe\",\"releaseNotes\":\"Perbaikan\"}}");
+        void Feed(string host) => File.WriteAllText(Path.Combine(updates, "version.json"),
+            $"{{\"version\":\"9.0.0\",\"downloadUrl\":\"http://{host}:{HttpPort}/update/setup.exe\",\"releaseNotes\":\"Perbaikan\"}}");
+        Feed("127.0.0.1");
         string installer = WriteFile(updates, "setup.exe", 4000);
         using var server = new StandInServer(updateDir: updates);
         using (var client = new ClientApp())
@@ -240,8 +241,7 @@ public class ClientJobsTests
         }
 
         // A link to another host than the update server's is not downloaded.
-        File.WriteAllText(Path.Combine(updates, "version.json"),
-            $"{{\"version\":\"9.0.0\",\"downloadUrl\":\"http://localhost:{HttpPort}/update/setup.exe\"}}");
+        Feed("localhost");
         using var elsewhere = new ClientApp();
         Desktop.CloseBox("Update Tersedia");
         Desktop.CloseBox("Kesalahan Update");
