@@ -39,7 +39,7 @@ namespace SmartShare.Client
             // Setup Auto Updater check async
             AutoUpdater.CheckForUpdatesAsync();
 
-            this.Text = "SmartShare - Client (Enterprise Edition) v1.2.1";
+            this.Text = "SmartShare - Client (Enterprise Edition) v" + AutoUpdater.CURRENT_VERSION;
             this.Size = new System.Drawing.Size(800, 500);
             this.StartPosition = FormStartPosition.CenterScreen;
             this.FormBorderStyle = FormBorderStyle.Sizable;
@@ -122,7 +122,7 @@ namespace SmartShare.Client
             menu.Items.Add("-");
             menu.Items.Add("Cek Pembaruan", null, async (e, ev) => await AutoUpdater.CheckForUpdatesManualAsync());
             menu.Items.Add("-");
-            menu.Items.Add("Tentang", null, (e, ev) => MessageBox.Show("SmartShare - Client (Enterprise Edition)\nVersi: 1.2.1\n\nDikembangkan oleh WelraTo Smart.", "Tentang Aplikasi", MessageBoxButtons.OK, MessageBoxIcon.Information));
+            menu.Items.Add("Tentang", null, (e, ev) => MessageBox.Show("SmartShare - Client (Enterprise Edition)\nVersi: " + AutoUpdater.CURRENT_VERSION + "\n\nDikembangkan oleh WelraTo Smart.", "Tentang Aplikasi", MessageBoxButtons.OK, MessageBoxIcon.Information));
             menu.Items.Add("-");
             menu.Items.Add("Keluar", null, (e, ev) => 
             {
