@@ -78,7 +78,7 @@ namespace SmartShare.Client
         {
             try
             {
-                try { System.IO.File.AppendAllText(@"C:\SmartShareSpool\ping_trace.txt", DateTime.Now.ToString() + ": Tick! Connected=" + (_socket != null && _socket.Connected) + ", PIN=" + (string.IsNullOrEmpty(_currentPin) ? "" : "***") + "\n"); } catch {}
+                try { System.IO.File.AppendAllText(Path.Combine(_spoolDir, "ping_trace.txt"), DateTime.Now.ToString() + ": Tick! Connected=" + (_socket != null && _socket.Connected) + ", PIN=" + (string.IsNullOrEmpty(_currentPin) ? "" : "***") + "\n"); } catch {}
                 if (!string.IsNullOrEmpty(_currentPin))
                 {
                     var data = new Dictionary<string, object>
@@ -93,20 +93,20 @@ namespace SmartShare.Client
                     if (!string.IsNullOrEmpty(_localServerIp))
                     {
                         // Local Network Mode
-                        try { System.IO.File.AppendAllText(@"C:\SmartShareSpool\ping_trace.txt", DateTime.Now.ToString() + ": Sending LOCAL ping\n"); } catch {}
+                        try { System.IO.File.AppendAllText(Path.Combine(_spoolDir, "ping_trace.txt"), DateTime.Now.ToString() + ": Sending LOCAL ping\n"); } catch {}
                         await NetworkClient.SendLocalRequestAsync(_localServerIp, data);
                     }
                     else if (_socket != null && _socket.Connected)
                     {
                         // Internet/Relay Mode
-                        try { System.IO.File.AppendAllText(@"C:\SmartShareSpool\ping_trace.txt", DateTime.Now.ToString() + ": Sending RELAY ping to " + _currentServerId?.Trim() + "\n"); } catch {}
+                        try { System.IO.File.AppendAllText(Path.Combine(_spoolDir, "ping_trace.txt"), DateTime.Now.ToString() + ": Sending RELAY ping to " + _currentServerId?.Trim() + "\n"); } catch {}
                         await _socket.EmitAsync("smartshare-ping", new object[] { data });
                     }
                 }
             }
             catch (Exception ex)
             {
-                try { System.IO.File.AppendAllText(@"C:\SmartShareSpool\client_ping_err.txt", DateTime.Now.ToString() + ": " + ex.ToString() + "\n"); } catch {}
+                try { System.IO.File.AppendAllText(Path.Combine(_spoolDir, "client_ping_err.txt"), DateTime.Now.ToString() + ": " + ex.ToString() + "\n"); } catch {}
             }
         }
 
